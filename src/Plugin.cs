@@ -10,6 +10,10 @@ using HarmonyLib;
 
 namespace CampfireCardsRU;
 
+public enum Mode { Auto, Always, Off }
+
+public enum FontChoice { Auto, Game, Mod }
+
 /// <summary>
 /// The hard dependency loads Campfire Cards first. The soft one loads the companion font mod first
 /// when it is present.
@@ -70,7 +74,7 @@ public class Plugin : BaseUnityPlugin
         var assembly = target.Instance.GetType().Assembly;
         var watch = Stopwatch.StartNew();
         var harmony = new Harmony(Id);
-        var r = Rewriter.Apply(harmony, assembly, lang, m => Logger.LogInfo(m));
+        var r = Rewriter.Apply(harmony, assembly, lang, m => Logger.LogWarning(m));
         watch.Stop();
         // A font failure only disables font support; translation patches stay in place.
         try { Fonts.Install(harmony, assembly, dir); }

@@ -98,7 +98,8 @@ internal static class Rewriter
             {
                 if (m.IsAbstract || m.ContainsGenericParameters) continue;
                 // Static constructors are never patched.
-                if (m.IsConstructor && m.IsStatic) continue;
+                // IsConstructor is false for them, so the type is checked.
+                if (m is ConstructorInfo && m.IsStatic) continue;
                 // Methods without an IL body have nothing to rewrite.
                 if (m.GetMethodBody() == null) continue;
                 int literals = 0, fields = 0, calls = 0;
