@@ -70,7 +70,7 @@ public class Plugin : BaseUnityPlugin
         Tr.Lang = lang;
         // Passed as a delegate, so Language is read whenever Tr calls it, not fixed at start.
         Tr.IsOn = IsOn;
-        var craftVersion = target.Metadata.Version.ToString();
+        var targetVersion = target.Metadata.Version.ToString();
         var assembly = target.Instance.GetType().Assembly;
         var watch = Stopwatch.StartNew();
         var harmony = new Harmony(Id);
@@ -80,14 +80,14 @@ public class Plugin : BaseUnityPlugin
         try { Fonts.Install(harmony, assembly, dir); }
         catch (Exception e) { Logger.LogWarning("Font support is off: " + e.Message); }
         Logger.LogInfo(
-            $"Russian translation {Version} for Campfire Cards {craftVersion}: {lang.Count} texts, "
+            $"Russian translation {Version} for Campfire Cards {targetVersion}: {lang.Count} texts, "
             + $"{r.Methods} display methods rewritten ({r.Literals} literals, {r.Fields} table reads, "
             + $"{r.Calls} calls) in {watch.ElapsedMilliseconds} ms, {r.Failed} skipped. "
             + "Display text only: cards, rules, saves and network are untouched.");
         // Informational only: a version mismatch does not stop the translation.
-        if (!string.IsNullOrEmpty(lang.MadeFor) && lang.MadeFor != craftVersion)
+        if (!string.IsNullOrEmpty(lang.MadeFor) && lang.MadeFor != targetVersion)
             Logger.LogInfo("The translation was written for Campfire Cards " + lang.MadeFor
-                + "; texts added or changed in " + craftVersion + " stay in English.");
+                + "; texts added or changed in " + targetVersion + " stay in English.");
     }
 
     private static bool IsOn()
