@@ -67,13 +67,13 @@ internal sealed class Lang
         Fill(root["statuses"] as JObject, lang.Statuses);
         if (root["scoped"] is JObject scoped)
         {
-            foreach (var class_ in scoped.Properties())
+            foreach (var cls in scoped.Properties())
             {
                 var part = new Dictionary<string, string>(StringComparer.Ordinal);
-                Fill(class_.Value as JObject, part);
+                Fill(cls.Value as JObject, part);
                 // Classes with no usable entries are left out, so they never produce a scoped
                 // lookup.
-                if (part.Count > 0) lang.Scoped[class_.Name] = part;
+                if (part.Count > 0) lang.Scoped[cls.Name] = part;
             }
         }
         if (root["patterns"] is JArray patterns)
