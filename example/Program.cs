@@ -35,7 +35,7 @@ public static class Program
         Load(typeof(CampfireCardsRU.Plugin));
     }
 
-    public static PluginInfo Load(Type type, string location = null)
+    public static void Load(Type type, string location = null)
     {
         var meta = type.GetCustomAttribute<BepInPlugin>();
         var info = new PluginInfo { Metadata = meta, Location = location ?? type.Assembly.Location };
@@ -43,7 +43,6 @@ public static class Program
         info.Instance = (BaseUnityPlugin)Activator.CreateInstance(type);
         // The engine calls the plug-in's private Awake.
         type.GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(info.Instance, null);
-        return info;
     }
 
     public static CampScreen Show(LocalizedText.Language language)

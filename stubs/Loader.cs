@@ -44,10 +44,8 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            // The loader registers a plug-in before it creates it; one made by hand describes itself.
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info))
-                info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
-            Info = info;
+            // The loader registers a plug-in before it creates it.
+            Info = Chainloader.PluginInfos[meta.GUID];
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.GetFullPath(Path.Combine("BepInEx", "config", meta.GUID + ".cfg")));
         }
